@@ -10,7 +10,7 @@ namespace DriveSwitcher
 {
     public enum LetterState { Free, Network, Folder, Other }
 
-    public class LetterInfo
+    public partial class LetterInfo
     {
         public LetterState State { get; set; }
 

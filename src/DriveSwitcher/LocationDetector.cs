@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 
 namespace DriveSwitcher
 {
+    public enum NetLocation { Unknown, Home, Away }
+
     public static class LocationDetector
     {
         private const int ProbeMs = 1500;

@@ -167,7 +167,7 @@ namespace DriveSwitcher
             };
             root.Controls.Add(header, 0, 0);
 
-            var scale = DeviceDpi / 96f;
+            var scale = CurrentAutoScaleDimensions.Width / 96f;
             sitesList.Columns.Add("Location", (int)(150 * scale));
             sitesList.Columns.Add("Server", (int)(130 * scale));
             sitesList.Columns.Add("IP addresses", (int)(200 * scale));
@@ -458,7 +458,7 @@ namespace DriveSwitcher
             for (int i = 0; i < list.Columns.Count - 1; i++)
                 others += list.Columns[i].Width;
             var width = list.ClientSize.Width - others - 4;   // small reserve to avoid a scrollbar
-            list.Columns[list.Columns.Count - 1].Width = Math.Max((int)(120 * DeviceDpi / 96f), width);
+            list.Columns[list.Columns.Count - 1].Width = Math.Max((int)(120 * CurrentAutoScaleDimensions.Width / 96f), width);
         }
 
         private void UpdateButtons()
