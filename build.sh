@@ -20,6 +20,8 @@ mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -Wall -o stubs/bin/libmpr.so stubs/winapi.c
 for lib in kernel32 netapi32 shell32; do cp stubs/bin/libmpr.so stubs/bin/lib$lib.so; done
 export LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# Mono maps kernel32.dll to its own process (/etc/mono/config), so the stand-in is preloaded there too.
+preload="$PWD/stubs/bin/libkernel32.so"
 
 case "${1:-}" in
     test)
@@ -27,7 +29,7 @@ case "${1:-}" in
         runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
         home="$(mktemp -d)"   # the run's own settings, registry and drive table
         status=0
-        HOME="$home" xvfb-run -a mono "$runner" tests/DriveSwitcher.Tests/bin/Release/net48/DriveSwitcher.Tests.dll \
+        HOME="$home" LD_PRELOAD="$preload" xvfb-run -a mono "$runner" tests/DriveSwitcher.Tests/bin/Release/net48/DriveSwitcher.Tests.dll \
             -noappdomain -parallel none | tee "$home/out.txt" || status=$?
         sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$home/out.txt" |
             while read -r total errors failed skipped; do
@@ -37,7 +39,7 @@ case "${1:-}" in
     start)
         shift
         dotnet build -c Release -nologo -v q src/DriveSwitcher.csproj
-        exec mono src/bin/Release/net48/DriveSwitcher.exe "$@" ;;
+        LD_PRELOAD="$preload" exec mono src/bin/Release/net48/DriveSwitcher.exe "$@" ;;
     *)
         echo "usage: $0 test | start [--startup] [--release-drives]" >&2
         exit 2 ;;
