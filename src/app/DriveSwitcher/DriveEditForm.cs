@@ -214,7 +214,7 @@ namespace DriveSwitcher
                 cboLetter.Items.Add(item);
 
                 if (key.Equals(previous, StringComparison.OrdinalIgnoreCase)) selected = item;
-                if (info.State == LetterState.Free && !usedElsewhere.ContainsKey(key)) firstFree = item;
+                if (firstFree == null && info.State == LetterState.Free && !usedElsewhere.ContainsKey(key)) firstFree = item;
             }
 
             cboLetter.SelectedItem = selected ?? firstFree ?? (cboLetter.Items.Count > 0 ? cboLetter.Items[0] : null);
