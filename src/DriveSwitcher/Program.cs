@@ -16,7 +16,7 @@ namespace DriveSwitcher
             // --release-drives: release every configured drive letter once, then exit.
             if (args.Any(a => a.Equals("--release-drives", StringComparison.OrdinalIgnoreCase)))
             {
-                foreach (var d in AppConfig.Load().AllDrives.Select(x => x.Item2.Letter.ToUpperInvariant()).Distinct())
+                foreach (var d in AppConfig.Load().AllDrives.Select(x => x.Drive.Letter.ToUpperInvariant()).Distinct())
                 {
                     try { DriveManager.Release(d); }
                     catch (Exception ex) { Log.Write(ex.Message); }
