@@ -241,7 +241,7 @@ namespace DriveSwitcher
 
             var atSites = new List<SiteConfig>();
             var holdSites = new List<SiteConfig>();
-            var checks = new List<string>();
+            var changes = new List<string>();
             bool recheckSoon = false;
 
             foreach (var (site, here, reason) in probes.Select(t => t.Result))
@@ -264,7 +264,7 @@ namespace DriveSwitcher
                 {
                     Log.Write(site.Name + ": " + (here == NetLocation.Home ? "here" : here == NetLocation.Away ? "not here" : "not set up") + " - " + reason);
                     if (state.Here != NetLocation.Unknown && here != NetLocation.Unknown)
-                        checks.Add(here == NetLocation.Home ? "Arrived at " + site.Name : "Left " + site.Name);
+                        changes.Add(here == NetLocation.Home ? "Arrived at " + site.Name : "Left " + site.Name);
                 }
                 state.Here = here;
                 state.Reason = reason;
@@ -273,9 +273,9 @@ namespace DriveSwitcher
 
             if (recheckSoon) soon.Change(10000, Timeout.Infinite);
             UpdateSummary(cfg, atSites, holdSites);
-            if (checks.Count > 0)
+            if (changes.Count > 0)
             {
-                string tip = string.Join(". ", checks) + ". "
+                string tip = string.Join(". ", changes) + ". "
                     + (atSites.Count > 0 ? "Drives for " + string.Join(", ", atSites.Select(s => s.Name)) + " point at the server." : "Drives point at your local folders.");
                 Post(() => tray.ShowBalloonTip(4000, "Drive Switcher", tip, ToolTipIcon.Info));
             }

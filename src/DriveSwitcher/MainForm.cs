@@ -401,12 +401,12 @@ namespace DriveSwitcher
             sitesList.Items.Clear();
             foreach (var site in config.Locations)
             {
-                var here = app.SiteHere(site.Id, out var matched);
+                var here = app.SiteHere(site.Id, out var reason);
                 var status = here switch
                 {
-                    NetLocation.Away => $"Not here - {matched}",
-                    NetLocation.Home => $"Here - {matched}",
-                    _ => matched,
+                    NetLocation.Away => $"Not here - {reason}",
+                    NetLocation.Home => $"Here - {reason}",
+                    _ => reason,
                 };
                 var item = new ListViewItem(new[] { site.Name, site.ServerName, site.IpList, status }) { Tag = site };
                 if (here == NetLocation.Home) item.ForeColor = Color.FromArgb(30, 130, 50);
