@@ -416,7 +416,8 @@ namespace DriveSwitcher
         private void UpdateTray()
         {
             tray.Icon = TrayIcons.For(Location);
-            tray.Text = ("Drive Switcher - " + Summary).Length > 63 ? ("Drive Switcher - " + Summary).Substring(0, 60) + "..." : "Drive Switcher - " + Summary;
+            string text = "Drive Switcher - " + Summary;
+            tray.Text = text.Length > 63 ? text.Substring(0, 60) + "..." : text;
             locationItem.Text = Summary;
             RaiseStateChanged();
         }
